@@ -28,7 +28,7 @@ public sealed class LauncherUpdater:IDisposable
  long Floor(long builtIn){var p=Path.Combine(root,"highest.txt");return File.Exists(p)?Math.Max(builtIn,long.Parse(File.ReadAllText(p))):builtIn;}
  public async Task<LauncherRelease?> Check(string key,string currentVersion,long currentSequence,CancellationToken ct,string? recoveryPublicKey=null)
  {
-  using var response=await http.GetAsync(Trust.TrustedUri(Feed),HttpCompletionOption.ResponseHeadersRead,ct);response.EnsureSuccessStatusCode();await using var input=await response.Content.ReadAsStreamAsync(ct);using var memory=new MemoryStream();var b=new byte[8192];int x;while((x=await input.ReadAsync(b,ct))>0){if(memory.Length+x>64*1024)throw new InvalidDataException("Launcher manifest is too large.");memory.Write(b,0,x);}
+  using var response=await http.GetAsync(Trust.TrustedUri(Feed),HttpCompletionOption.ResponseHeadersRead,ct);response.EnsureSuccessStatusCode();using var input=await response.Content.ReadAsStreamAsync(ct);using var memory=new MemoryStream();var b=new byte[8192];int x;while((x=await input.ReadAsync(b,ct))>0){if(memory.Length+x>64*1024)throw new InvalidDataException("Launcher manifest is too large.");memory.Write(b,0,x);}
   // An equal or older version returns null before the sequence check runs. A newer version that
   // reuses the current sequence throws.
   var release=Verify(Encoding.UTF8.GetString(memory.ToArray()),key,Floor(currentSequence),DateTimeOffset.UtcNow,recoveryPublicKey);if(Version.Parse(release.Version)<=Version.Parse(currentVersion))return null;if(release.Sequence<=currentSequence)throw new InvalidDataException("Launcher update sequence was reused.");return release;
@@ -40,8 +40,8 @@ public sealed class LauncherUpdater:IDisposable
   {
    // Content-Length is optional. When it is absent, the read loop alone enforces the signed size.
    using var response=await http.GetAsync(Trust.TrustedUri(release.Url),HttpCompletionOption.ResponseHeadersRead,ct);response.EnsureSuccessStatusCode();if(response.Content.Headers.ContentLength is {}length&&length!=release.Bytes)throw new InvalidDataException("Launcher installer size does not match signed release.");
-   await using(var input=await response.Content.ReadAsStreamAsync(ct))
-   await using(var output=new FileStream(temporary,FileMode.CreateNew,FileAccess.Write,FileShare.None,128*1024,true))
+   using(var input=await response.Content.ReadAsStreamAsync(ct))
+   using(var output=new FileStream(temporary,FileMode.CreateNew,FileAccess.Write,FileShare.None,128*1024,true))
    using(var hash=IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
    {
     // Percent example: 50 MiB of 200 MiB reports 25.

@@ -58,7 +58,7 @@ public sealed class Updater:IDisposable
 	public async Task<Release> Check(string key,CancellationToken ct,string? recoveryPublicKey=null)
 	{
 		using var response=await http.GetAsync(Trust.TrustedUri(Trust.Feed),HttpCompletionOption.ResponseHeadersRead,ct);response.EnsureSuccessStatusCode();
-		await using var stream=await response.Content.ReadAsStreamAsync(ct);using var ms=new MemoryStream();
+		using var stream=await response.Content.ReadAsStreamAsync(ct);using var ms=new MemoryStream();
 		// Enforces the same 65536 cap as Verify, but while streaming, before the whole body is
 		// held in memory.
 		var b=new byte[8192];int n;while((n=await stream.ReadAsync(b,ct))>0){if(ms.Length+n>65536)throw new InvalidDataException("Manifest is too large.");ms.Write(b,0,n);}
@@ -83,8 +83,8 @@ public sealed class Updater:IDisposable
 			// 10 GiB.
 			var drive=new DriveInfo(Path.GetPathRoot(root)!);if(drive.AvailableFreeSpace<release.Bytes*4+1L*1024*1024*1024)throw new IOException("Not enough free disk space for a safe update.");
 			var zip=Path.Combine(staging,"download.zip");
-			using(var response=await http.GetAsync(Trust.TrustedUri(release.Url),HttpCompletionOption.ResponseHeadersRead,ct)){response.EnsureSuccessStatusCode();if(response.Content.Headers.ContentLength is {} length&&length!=release.Bytes)throw new InvalidDataException("Download size does not match signed release.");await using var input=await response.Content.ReadAsStreamAsync(ct);
-				await using var output=new FileStream(zip,FileMode.CreateNew,FileAccess.Write,FileShare.None,128*1024,useAsync:true);using var hash=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+			using(var response=await http.GetAsync(Trust.TrustedUri(release.Url),HttpCompletionOption.ResponseHeadersRead,ct)){response.EnsureSuccessStatusCode();if(response.Content.Headers.ContentLength is {} length&&length!=release.Bytes)throw new InvalidDataException("Download size does not match signed release.");using var input=await response.Content.ReadAsStreamAsync(ct);
+				using var output=new FileStream(zip,FileMode.CreateNew,FileAccess.Write,FileShare.None,128*1024,useAsync:true);using var hash=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
 				var b=new byte[128*1024];long total=0;int n;
 				// The download fills 0–75 percent of the progress. For example, 1 GiB of a 4 GiB
 				// package reports 18.
@@ -162,7 +162,7 @@ public sealed class Updater:IDisposable
 	/// is never left partly written.
 	/// </summary>
 	private void AtomicWrite(string name,string value)
-	{var temp=Path.Combine(root,".record-"+Guid.NewGuid().ToString("N"));using(var stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){using var writer=new StreamWriter(stream,new UTF8Encoding(false),leaveOpen:true);writer.Write(value);writer.Flush();stream.Flush(true);}File.Move(temp,Path.Combine(root,name),overwrite:true);}
+	{var temp=Path.Combine(root,".record-"+Guid.NewGuid().ToString("N"));using(var stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){using var writer=new StreamWriter(stream,new UTF8Encoding(false),1024,leaveOpen:true);writer.Write(value);writer.Flush();stream.Flush(true);}File.Move(temp,Path.Combine(root,name),overwrite:true);}
 	/// <summary>
 	/// Swaps the active and previous records and leaves version folders untouched. If no record is
 	/// active, previous.json stays as is.
