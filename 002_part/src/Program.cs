@@ -211,7 +211,7 @@ sealed class LauncherForm : Form
         // Keeps text and buttons 24 px narrower than the panel's client area, never below 200. For
         // example, a 400 px client gives 376, and 150 gives 200. A zero MaximumSize height lets
         // the auto-sized labels grow downward and wrap.
-        actions.Resize += (_, _) =>
+        actions.Layout += (_, _) =>
         {
             const int left = 200;
             int width = Math.Max(left, actions.ClientSize.Width - 24);
@@ -581,5 +581,38 @@ static class ApplicationConfiguration
         Application.SetCompatibleTextRenderingDefault(false);
         // System-aware DPI matches the form's AutoScaleMode.Dpi layout.
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+    }
+}
+static class Program
+{
+    /// <summary>
+    /// PEM public keys (ECDSA P-256) that game and launcher releases are verified against. The
+    /// recovery key is tried only when the release key fails.
+    /// </summary>
+    public const string ReleaseKey = @"-----BEGIN PUBLIC KEY-----
+MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEDepjCxRHgYdHcWCJWUVLpsxfYYrb
+tKbS24+fxbZtNUYEtH8OT6U8os+O5uAlfxdEjUFoMasq3a8Tkn/JY/FOLA==
+-----END PUBLIC KEY-----";
+    public const string RecoveryKey = @"-----BEGIN PUBLIC KEY-----
+MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE4wzxxBA29jA41j4VLpXj/lZphYMw
+eqz5yBHKdHzjOH3Jb1lSJDJm3pWjPBJhky4/ob1EEjYDL7NMAti0xPqscQ==
+-----END PUBLIC KEY-----";
+    /// <summary>
+    /// Set by LauncherForm once the downloaded installer has passed VerifyInstaller; started after
+    /// the window closes.
+    /// </summary>
+    public static LauncherInstall? PendingLauncherUpdate;
+    [STAThread]
+    static void Main(string[] args)
+    {
+        ApplicationConfiguration.Initialize();
+        Application.Run(new LauncherForm(args.Contains("--preview")));
+        if (PendingLauncherUpdate is not null)
+        {
+            Process.Start(new ProcessStartInfo(PendingLauncherUpdate.Path)
+            {
+                UseShellExecute = true
+            });
+        }
     }
 }
