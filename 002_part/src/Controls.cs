@@ -42,7 +42,7 @@ sealed class ActionButton : Button
             g.DrawRectangle(border, bounds);
         }
         TextRenderer.DrawText(g, Text, Font, bounds, text,
-            TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
     }
 }
 /// <summary>

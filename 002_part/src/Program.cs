@@ -249,6 +249,7 @@ sealed class LauncherForm : Form
             ActiveLinkColor = Color.White,
             VisitedLinkColor = Color.FromArgb(154, 186, 197),
             LinkBehavior = LinkBehavior.HoverUnderline,
+            UseMnemonic = false,
             Location = new Point(30, 23)
         };
         website.LinkClicked += (_, _) =>
@@ -268,6 +269,7 @@ sealed class LauncherForm : Form
             LinkColor = website.LinkColor,
             ActiveLinkColor = website.ActiveLinkColor,
             VisitedLinkColor = website.VisitedLinkColor,
+            UseMnemonic = false,
             LinkBehavior = website.LinkBehavior
         };
         legal.LinkClicked += (_, _) => PlayerAgreement.ShowDocuments(this);
