@@ -4,7 +4,7 @@ public record LauncherRelease(int Schema,string Kind,long Sequence,string Versio
 public record LauncherInstall(string Path,LauncherRelease Release);
 public sealed class LauncherUpdater:IDisposable
 {
- public const string Feed="https://downloads.starfall-updates.example/launcher/stable.json";readonly string root;readonly HttpClient http;
+ public const string Feed="https://downloads.starfall-launcher.example/launcher/stable.json";readonly string root;readonly HttpClient http;
  /// <summary>
  /// Redirects are not followed, so a 3xx response fails EnsureSuccessStatusCode. With no timeout,
  /// only the token can stop a stalled request.
