@@ -37,3 +37,4 @@ sealed class Host:HttpMessageHandler
 	}
 	protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request,CancellationToken ct)=>Task.FromResult(Files.TryGetValue(request.RequestUri!.AbsolutePath,out var body)?new HttpResponseMessage(HttpStatusCode.OK){Content=new ByteArrayContent(body)}:new HttpResponseMessage(HttpStatusCode.NotFound));
 }
+sealed class Reporter(Action<(int Percent,string Message)> report):IProgress<(int Percent,string Message)>{public void Report((int Percent,string Message) value)=>report(value);}

@@ -1,6 +1,5 @@
 using System.IO.Compression;using System.Text.Json;
 namespace Hunters.Tests;
-sealed class Reporter(Action<(int Percent,string Message)> report):IProgress<(int Percent,string Message)>{public void Report((int Percent,string Message) value)=>report(value);}
 public sealed class UpdaterTests:IDisposable
 {
 	readonly string root=Path.Combine(Path.GetTempPath(),"hunters-"+Guid.NewGuid().ToString("N"));readonly Host host=new();readonly Updater updater;
