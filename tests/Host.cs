@@ -7,8 +7,8 @@ namespace Hunters.Tests;
 sealed class Host:HttpMessageHandler
 {
 	public readonly Dictionary<string,byte[]> Files=new();
-	public readonly AsymmetricCipherKeyPair Release=NewKey(),Recovery=NewKey();
-	public string Key=>Pem(Release.Public);public string RecoveryKey=>Pem(Recovery.Public);
+	public readonly AsymmetricCipherKeyPair ReleasePair=NewKey(),RecoveryPair=NewKey();
+	public string Key=>Pem(ReleasePair.Public);public string RecoveryKey=>Pem(RecoveryPair.Public);
 	static AsymmetricCipherKeyPair NewKey(){var g=new ECKeyPairGenerator();g.Init(new ECKeyGenerationParameters(SecObjectIdentifiers.SecP256r1,new SecureRandom()));return g.GenerateKeyPair();}
 	static string Pem(AsymmetricKeyParameter key){using var w=new StringWriter();var p=new PemWriter(w);p.WriteObject(key);p.Writer.Flush();return w.ToString();}
 	public static string Sign(object payload,AsymmetricCipherKeyPair key)
@@ -16,7 +16,7 @@ sealed class Host:HttpMessageHandler
 		var bytes=JsonSerializer.SerializeToUtf8Bytes(payload);var s=SignerUtilities.GetSigner("SHA256withPLAIN-ECDSA");s.Init(true,key.Private);s.BlockUpdate(bytes,0,bytes.Length);
 		return JsonSerializer.Serialize(new Envelope(Convert.ToBase64String(bytes),Convert.ToBase64String(s.GenerateSignature())));
 	}
-	public void Serve(string path,object payload,AsymmetricCipherKeyPair? key=null)=>Files[path]=System.Text.Encoding.UTF8.GetBytes(Sign(payload,key??Release));
+	public void Serve(string path,object payload)=>Files[path]=System.Text.Encoding.UTF8.GetBytes(Sign(payload,ReleasePair));
 	public static string Hash(byte[] data){using var sha=SHA256.Create();return BitConverter.ToString(sha.ComputeHash(data)).Replace("-","");}
 	/// <summary>
 	/// A game package: the given entries, or by default the two executables Extract requires, under "game/".

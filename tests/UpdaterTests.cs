@@ -41,20 +41,20 @@ public sealed class UpdaterTests:IDisposable
 	[Fact]public void Verify_refuses_other_keys_and_changed_payloads_and_takes_the_recovery_key()
 	{
 		var r=host.Publish(1);var now=DateTimeOffset.UtcNow;
-		Assert.Throws<InvalidDataException>(()=>Trust.Verify(Host.Sign(r,new Host().Release),host.Key,0,now,host.RecoveryKey));
-		Assert.Throws<InvalidDataException>(()=>Trust.Verify(Host.Sign(r,host.Recovery),host.Key,0,now));
-		Assert.Equal(r,Trust.Verify(Host.Sign(r,host.Recovery),host.Key,0,now,host.RecoveryKey));
-		var changed=JsonSerializer.Deserialize<Envelope>(Host.Sign(r,host.Release))! with{Payload=Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(r with{Sequence=9}))};
+		Assert.Throws<InvalidDataException>(()=>Trust.Verify(Host.Sign(r,new Host().ReleasePair),host.Key,0,now,host.RecoveryKey));
+		Assert.Throws<InvalidDataException>(()=>Trust.Verify(Host.Sign(r,host.RecoveryPair),host.Key,0,now));
+		Assert.Equal(r,Trust.Verify(Host.Sign(r,host.RecoveryPair),host.Key,0,now,host.RecoveryKey));
+		var changed=JsonSerializer.Deserialize<Envelope>(Host.Sign(r,host.ReleasePair))! with{Payload=Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(r with{Sequence=9}))};
 		Assert.Throws<InvalidDataException>(()=>Trust.Verify(JsonSerializer.Serialize(changed),host.Key,0,now,host.RecoveryKey));
 	}
 	[Fact]public void Verify_refuses_invalid_fields_and_expiry()
 	{
 		var r=host.Publish(1);var now=DateTimeOffset.UtcNow;
-		Assert.Equal(r,Trust.Verify(Host.Sign(r,host.Release),host.Key,1,now));
+		Assert.Equal(r,Trust.Verify(Host.Sign(r,host.ReleasePair),host.Key,1,now));
 		Assert.Throws<InvalidDataException>(()=>Trust.Verify(new string(' ',65537),host.Key,0,now));
 		foreach(var bad in new[]{r with{Schema=2},r with{Sequence=0},r with{Version="1"},r with{Version="1.0.0-beta"},r with{Bytes=0},r with{Sha256="abc"},r with{Expires=now},r with{Expires=now.AddDays(92)},
 			r with{Url="http://downloads.starfall-launcher.example/game-1.zip"},r with{ArchiveRoot=".."},r with{ArchiveRoot="game/sub"},r with{EntryPoint="Other.exe"}})
-			Assert.Throws<InvalidDataException>(()=>Trust.Verify(Host.Sign(bad,host.Release),host.Key,0,now));
+			Assert.Throws<InvalidDataException>(()=>Trust.Verify(Host.Sign(bad,host.ReleasePair),host.Key,0,now));
 	}
 	[Fact]public async Task Check_refuses_a_sequence_below_the_floor_or_reused_for_other_content()
 	{
