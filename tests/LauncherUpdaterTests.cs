@@ -33,11 +33,11 @@ public sealed class LauncherUpdaterTests:IDisposable
 	}
 	[Fact]public async Task Download_refuses_a_wrong_size_or_hash_and_VerifyInstaller_a_changed_file()
 	{
-		var r=Publish("1.0.7",107);var path=new Uri(r.Url).AbsolutePath;var installer=host.Files[path];
-		foreach(var bad in new[]{installer.Concat(new byte[1]).ToArray(),installer.Select(b=>(byte)~b).ToArray()})
+		var r=Publish("1.0.7",107);var path=new Uri(r.Url).AbsolutePath;var installer=host.Files[path];var flipped=installer.Select(b=>(byte)~b).ToArray();
+		foreach(var bad in new[]{installer.Concat(new byte[1]).ToArray(),flipped})
 		{host.Files[path]=bad;await Assert.ThrowsAsync<InvalidDataException>(()=>updater.Download(r,new Reporter(_=>{}),default));}
 		Assert.Equal(new[]{Path.Combine(root,"launcher-update")},Directory.GetFileSystemEntries(root));Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(root,"launcher-update")));
-		host.Files[path]=installer;var install=await updater.Download(r,new Reporter(_=>{}),default);File.WriteAllBytes(install.Path,installer.Select(b=>(byte)~b).ToArray());
+		host.Files[path]=installer;var install=await updater.Download(r,new Reporter(_=>{}),default);File.WriteAllBytes(install.Path,flipped);
 		Assert.Throws<InvalidDataException>(()=>LauncherUpdater.VerifyInstaller(install));
 	}
 }

@@ -36,7 +36,8 @@ string Envelope(object payload)
 }
 void Serve(string url, string feed, object release, byte[] file)
 {
-    app.MapGet(feed, () => Results.Text(Envelope(release), "application/json"));
+    var manifest = Envelope(release);
+    app.MapGet(feed, () => Results.Text(manifest, "application/json"));
     app.MapGet(new Uri(url).AbsolutePath, () => Results.Bytes(file, "application/octet-stream"));
     Console.WriteLine($"Serving {feed}: {JsonSerializer.Serialize(release)}");
 }
