@@ -1,4 +1,3 @@
-using System.IO.Compression;using System.Net.Http.Headers;using System.Security.Cryptography;using System.Text;using System.Text.Json;using System.Text.RegularExpressions;
 namespace Hunters;
 public record Release(int Schema,long Sequence,string Version,string Url,long Bytes,string Sha256,string ArchiveRoot,string EntryPoint,DateTimeOffset Expires,string Notes);
 /// <summary>
