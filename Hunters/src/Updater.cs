@@ -103,7 +103,7 @@ public sealed class Updater:IDisposable
 				if(Directory.GetFiles(active,"*",SearchOption.AllDirectories).Length!=staged.Length)throw new IOException("Existing release directory failed verification.");
 				foreach(var file in staged){ct.ThrowIfCancellationRequested();var other=Path.Combine(active,Path.GetRelativePath(unpack,file));NoLinks(Path.GetDirectoryName(other)!);
 					if(!File.Exists(other)||(File.GetAttributes(other)&FileAttributes.ReparsePoint)!=0)throw new IOException("Existing release has a missing or linked file.");
-					using var a=File.OpenRead(file);using var bb=File.OpenRead(other);if(!CryptographicOperations.FixedTimeEquals(SHA256.HashData(a),SHA256.HashData(bb)))throw new IOException("Existing release contents differ from verified download.");
+					using var a=File.OpenRead(file);using var b=File.OpenRead(other);if(!CryptographicOperations.FixedTimeEquals(SHA256.HashData(a),SHA256.HashData(b)))throw new IOException("Existing release contents differ from verified download.");
 				}
 			}else Directory.Move(unpack,active);
 			// Records are written previous first and active last. An interruption before the last

@@ -213,8 +213,8 @@ sealed class LauncherForm : Form
         // the auto-sized labels grow downward and wrap.
         actions.Layout += (_, _) =>
         {
-            const int left = 200;
-            int width = Math.Max(left, actions.ClientSize.Width - 24);
+            const int minimumWidth = 200;
+            int width = Math.Max(minimumWidth, actions.ClientSize.Width - 24);
             foreach (var text in new Control[] { heading, version, status })
             {
                 text.MaximumSize = new Size(width, 0);
